@@ -282,7 +282,7 @@ public sealed partial class FenetrePrincipale : Window
             b.Resources[cle] = pinceau;
         }
         static ISolidColorBrush T(Color c) => new SolidColorBrush(c);
-        var primaire = R.Primary;
+        var primaire = Themes.Accent;
         Mettre(b, "ButtonBackgroundDisabled", Brushes.Transparent);
         Mettre(b, "ButtonBorderBrushDisabled", Brushes.Transparent);
         // Checked states tint with the primary color at rising alpha: 45, then 70 when hovered, 95
@@ -325,7 +325,7 @@ public sealed partial class FenetrePrincipale : Window
             L.T("barre.ouvrir"), L.T("bulle.ouvrir"), () => Ouvrir()));
         barre.Children.Add(BoutonBarre(
             "M17,3 H5 C3.9,3 3,3.9 3,5 V19 C3,20.1 3.9,21 5,21 H19 C20.1,21 21,20.1 21,19 V7 Z M12,19 C10.3,19 9,17.7 9,16 C9,14.3 10.3,13 12,13 C13.7,13 15,14.3 15,16 C15,17.7 13.7,19 12,19 Z M15,9 H5 V5 H15 Z",
-            L.T("barre.enregistrer"), L.T("bulle.enregistrer"), () => _ = Enregistrer()));
+            L.T("barre.enregistrer"), L.T("bulle.enregistrer"), () => _ = Enregistrer(false)));
         barre.Children.Add(Separateur());
 
         barre.Children.Add(BoutonOutil(Outil.Selection,
@@ -412,7 +412,7 @@ public sealed partial class FenetrePrincipale : Window
                 // Enter is marked handled so the box does not process it further; Shift+Enter
                 // searches backwards.
                 e.Handled = true;
-                _ = Chercher(recherche.Text!, e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1, piedPremier: true);
+                Chercher(recherche.Text!, e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1);
             }
             else if (e.Key == Key.Escape)
             {
@@ -420,7 +420,7 @@ public sealed partial class FenetrePrincipale : Window
                 // Escape clears the query, runs an empty search, then returns focus to the window
                 // so shortcuts work again.
                 recherche.Text = "";
-                _ = Chercher("", 0, piedPremier: true);
+                Chercher("", 0);
                 Focus();
             }
         };
@@ -429,7 +429,7 @@ public sealed partial class FenetrePrincipale : Window
             // Emptying the box by typing also runs an empty search; non-empty text only searches
             // on Enter.
             if (string.IsNullOrEmpty(recherche.Text))
-                _ = Chercher("", 0, piedPremier: true);
+                Chercher("", 0);
         };
 
         var volet = new Grid

@@ -118,7 +118,7 @@ namespace PdfFacile
             // The last argument is true only for this card, unlike the others; clicking it just
             // shows a notice instead of starting an action.
             Placer(Carte("M2,16 C5,8 7,6 8,10 C9,14 8,18 10,16 C12,14 13,8 15,10 C16.5,11.5 16,15 18,14 C19,13.5 20,12 22,12 M2,21 H22",
-                L.T("accueil.signer"), L.T("accueil.signer.detail"), async () => Modales.Annoncer(this, L.T("accueil.bientot")), true), 1, 2);
+                L.T("accueil.signer"), L.T("accueil.signer.detail"), () => Dialogue.Info(this, L.T("accueil.bientot")), true), 1, 2);
 
             var recents = new StackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 18, 0, 0), MinWidth = 600 };
             // Recent paths that no longer exist on disk are dropped before taking the first six,
@@ -141,7 +141,7 @@ namespace PdfFacile
                     b.Content = ligne;
                     // Any failure while opening a recent file is swallowed here, so a stale or
                     // unreadable entry never lets an exception escape the click handler.
-                    b.Click += async (_, _) => { try { await Ouvrir(f); } catch { } };
+                    b.Click += async (_, _) => { try { await OuvrirPdf(f); } catch { } };
                     recents.Children.Add(b);
                 }
             }
@@ -179,6 +179,12 @@ namespace PdfFacile
             // their enabled state can be re-evaluated later; the others are not tracked.
             if (actif != null) menusActifs.Add((m, actif));
             return m;
+        }
+
+        /// <summary>Chaque commande retenue avec sa condition devient active ou non, selon l'état du moment.</summary>
+        private void MettreAJourMenus()
+        {
+            foreach (var (item, actif) in menusActifs) item.IsEnabled = actif();
         }
 
         /// <summary>

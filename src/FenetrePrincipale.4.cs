@@ -23,17 +23,17 @@ public sealed partial class FenetrePrincipale : Window
         recents.SubmenuOpened += (_, _) =>
         {
             recents.Items.Clear();
-            var liste = Reglages.Charger().Recents;
+            var liste = R.Recents;
             if (liste.Count == 0)
             {
-                recents.Items.Add(new MenuItem { Header = L.T("menu.recentsVide"), IsEnabled = false });
+                recents.Items.Add(new MenuItem { Header = L.T("menu.aucunRecent"), IsEnabled = false });
             }
             else
             {
                 foreach (string chemin in liste)
                 {
                     var item = new MenuItem { Header = chemin };
-                    item.Click += (_, _) => ChargerDocument(chemin);
+                    item.Click += (_, _) => OuvrirPdf(chemin);
                     recents.Items.Add(item);
                 }
             }
@@ -47,8 +47,8 @@ public sealed partial class FenetrePrincipale : Window
             Item("menu.ouvrir", () => Ouvrir(), "Ctrl+O"),
             recents,
             new Separator(),
-            Item("menu.depuisImages", () => NouveauDepuisImages()),
-            Item("menu.depuisDocument", () => NouveauDepuisDocument()),
+            Item("menu.depuisImages", () => DepuisImages()),
+            Item("menu.depuisDocument", () => DepuisDocument()),
             Item("menu.assembler", () => Assembler()),
             new Separator(),
             Item("menu.enregistrer", () => Enregistrer(false), "Ctrl+S", Modifiable),
@@ -64,18 +64,18 @@ public sealed partial class FenetrePrincipale : Window
             Item("menu.quitter", Close, null, null));
 
         var edition = Groupe("menu.edition",
-            Item("menu.annuler", () => Annuler(), "Ctrl+Z", () => Annuler(true)),
-            Item("menu.refaire", () => Refaire(), "Ctrl+Y", () => Refaire(true)),
+            Item("menu.annuler", () => Annuler(), "Ctrl+Z", () => Doc?.PeutAnnuler == true),
+            Item("menu.refaire", () => Refaire(), "Ctrl+Y", () => Doc?.PeutRefaire == true),
             new Separator(),
             Item("menu.copier", CopierSelection, "Ctrl+C", () => Selection != null),
             Item("menu.coller", Coller, "Ctrl+V", () => objetCopie != null),
             Item("menu.supprimerObjet", SupprimerSelection, "Delete", () => Selection != null),
             new Separator(),
             Item("menu.rechercher", () => { recherche.Focus(); recherche.SelectAll(); }, "Ctrl+F", Edition),
-            Item("menu.copierTexte", () => CopierTexteDesPages(), null, Edition));
+            Item("menu.copierTexte", () => CopierTextePage(), null, Edition));
 
         var pages = Groupe("menu.pages",
-            Item("menu.tournerDroite", () => TournerPages(), "Ctrl+R", Modifiable),
+            Item("menu.tournerDroite", () => TournerPages(true), "Ctrl+R", Modifiable),
             Item("menu.tournerGauche", () => TournerPages(false), "Ctrl+Shift+R", Modifiable),
             new Separator(),
             Item("menu.pageBlanche", PageBlanche, null, Modifiable),
@@ -85,7 +85,7 @@ public sealed partial class FenetrePrincipale : Window
             new Separator(),
             Item("menu.monter", () => DeplacerPages(-1), "Alt+Up", Modifiable),
             Item("menu.descendre", () => DeplacerPages(1), "Alt+Down", Modifiable),
-            Item("menu.extraire", () => Extraire(), null, Edition),
+            Item("menu.extraire", () => ExtrairePages(), null, Edition),
             Item("menu.supprimerPages", SupprimerPages, null, Modifiable),
             new Separator(),
             Item("menu.allerA", () => AllerA(), "Ctrl+G", Edition));
@@ -104,7 +104,7 @@ public sealed partial class FenetrePrincipale : Window
             Item("outil.image", () => ChoisirOutil(Outil.Image), "I"),
             Item("outil.signature", () => ChoisirOutil(Outil.Signature), "S"),
             new Separator(),
-            Item("menu.nouvelleSignature", () => CreerSignature()));
+            Item("menu.nouvelleSignature", () => NouvelleSignature()));
 
         var themes = new MenuItem { Header = L.T("menu.theme") };
         foreach (string code in Themes.Codes)
@@ -117,11 +117,11 @@ public sealed partial class FenetrePrincipale : Window
             };
             t.Click += (_, _) =>
             {
-                var r = Reglages.Charger();
+                var r = R;
                 r.Theme = code;
                 // The theme is applied before saving, so the choice takes effect even if saving
                 // the settings fails.
-                Themes.Appliquer(Application.Current, code);
+                Themes.Appliquer(code);
                 r.Enregistrer();
             };
             t.Tag = code;
@@ -139,9 +139,10 @@ public sealed partial class FenetrePrincipale : Window
             };
             item.Click += (_, _) =>
             {
-                var r = Reglages.Charger();
+                var r = R;
                 r.Langue = code;
-                L.CodeForce = code;
+                L.Choisir(code);
+                Construire();
                 r.Enregistrer();
             };
             langue.Items.Add(item);
@@ -440,7 +441,7 @@ public sealed partial class FenetrePrincipale : Window
         int p = Math.Clamp(pageActive, 0, Doc.Pages - 1);
         // Width fit uses the widest of the first 50 pages only, which bounds the cost on long
         // documents.
-        double maxW = Enumerable.Range(0, Math.Min(Doc.Pages, 50)).Max(i => Doc.Taille(i).w);
+        double maxW = Enumerable.Range(0, Math.Min(Doc.Pages, 50)).Max(i => Doc.Taille(i).Largeur);
         var (w, h) = Doc.Taille(p);
         // Page sizes are in points (72 per inch) and the screen works in 96 units per inch, hence
         // the 96/72 factor. A 612-point wide page is 816 units, so 746 units available gives a

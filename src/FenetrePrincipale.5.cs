@@ -96,6 +96,16 @@ public sealed partial class FenetrePrincipale : Window
         });
     }
 
+    /// <summary>Les miniatures montrent les pages choisies (bordure) et la page active (fond).</summary>
+    private void MettreAJourMinisChoix()
+    {
+        for (int i = 0; i < minis.Count; i++)
+        {
+            minis[i].BorderBrush = pagesChoisies.Contains(i) ? Themes.PinceauAccent : Brushes.Transparent;
+            minis[i].Background = i == pageActive ? Themes.Pinceau("pf.Survol") : Brushes.Transparent;
+        }
+    }
+
     // ============================ menus miniatures ============================
 
     private void MiniAppui(int i, PointerPressedEventArgs e)
@@ -228,21 +238,11 @@ public sealed partial class FenetrePrincipale : Window
         var c = new ContextMenu();
         foreach (object o in new object[]
         {
-            Item("menu.tournerDroite", () => TournerPages(90), null, () => Doc != null),
-            Item("menu.tournerGauche", () => TournerPages(270), null, () => Doc != null),
+            Item("menu.tournerDroite", () => TournerPages(true), null, () => Doc != null),
+            Item("menu.tournerGauche", () => TournerPages(false), null, () => Doc != null),
             new Separator(),
             Item("menu.pageBlancheApres", PageBlanche, null, () => Doc != null),
-            Item("menu.insererPdf", async () =>
-            {
-                TopLevel? t = TopLevel.GetTopLevel(this);
-                IReadOnlyList<IStorageFile>? fichiers = t == null ? null :
-                    await t.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-                    {
-                        Title = Lang.t("cmd.insererPdf"), AllowMultiple = false,
-                        FileTypeFilter = new[] { new FilePickerFileType(Lang.t("dialog.pdf")) { Patterns = new[] { "*.pdf" } } }
-                    });
-                if (fichiers is { Count: > 0 }) { InsererPdf(fichiers[0].Path.LocalPath); }
-            }, null, () => Doc != null),
+            Item("menu.insererPdf", () => InsererPdf(), null, () => Doc != null),
             Item("menu.dupliquer", DupliquerPages, null, () => Doc != null),
             Item("menu.extraire", () => ExtrairePages(), null, null),
             new Separator(),
@@ -333,9 +333,9 @@ public sealed partial class FenetrePrincipale : Window
             MemoriserGroupe(groupe + Selection!.GetHashCode());
             objet(Selection!);                                    // mutation visuelle directe
             EditionTexte?.RafraichirBoite();
-            // Changes to the selection are recorded as not undoable individually; the memorised
-            // group above gathers them.
-            ApresChangement(annulable: false);
+            // Only the views are redrawn; the memorised group above gathers the changes into one
+            // undo step.
+            ApresChangement(false);
         }
         // The tool default is updated and saved even when an object was edited, so the next object
         // uses the same setting.
@@ -347,6 +347,13 @@ public sealed partial class FenetrePrincipale : Window
         // well.
         if (brouillon != null) { objet(brouillon); EditionTexte!.RafraichirBoite(); }
     }
+
+    /// <summary>Un réglage de texte : le texte choisi, l'outil et le texte en cours d'écriture.</summary>
+    private void RegleTexte(Action<ObjTexte> texte, Action outil) =>
+        Regler("texte", o => { if (o is ObjTexte t) texte(t); }, outil);
+
+    /// <summary>Vrai quand mettre le fond blanc change ce texte (il ne l'a pas encore) ; rien n'est touché.</summary>
+    private static bool MarquerFondBlanc(ObjTexte t) => !t.FondBlanc;
 
     private Control Palette(string[] couleurs, Color actuelle, Action<Color> choisir)
     {

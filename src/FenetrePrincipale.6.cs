@@ -15,16 +15,6 @@ namespace PdfFacile;
 
 public sealed partial class FenetrePrincipale : Window
 {
-    private int pageActive;
-    private ScrollViewer? defile;
-    private StackPanel? pagesPanel;
-    private readonly List<VuePage> vues = new();
-    private TextBox? recherche;
-    private string rechercheActuelle = "";
-    private readonly List<(int page, List<Rect> bandes)> trouves = new();
-    private int trouveActuel = -1;
-    public double Echelle { get; }
-
     private static readonly FilePickerFileType TypePdf = new FilePickerFileType(L.T("type.pdf"))
     {
         Patterns = new[] { "*.pdf" },
@@ -94,7 +84,7 @@ public sealed partial class FenetrePrincipale : Window
                 if (aller && trouves.Count > 0)
                 {
                     // La première occurrence à partir de la page visible, sinon la première
-                    trouveActuel = trouves.FindIndex(t => t.page >= pageActive);
+                    trouveActuel = trouves.FindIndex(t => t.Page >= pageActive);
                     if (trouveActuel < 0) trouveActuel = 0;
                     // The first jump already lands on the chosen match, so the step is cancelled
                     // here and the index is not advanced a second time below.
@@ -132,6 +122,8 @@ public sealed partial class FenetrePrincipale : Window
     // -------------------------------------------------------------
     //  Outils auxiliaires
     // -------------------------------------------------------------
+    /// <summary>Le compte rendu d'un contrôle : le rapport, ses fautes, le dossier des photos.</summary>
+    private struct BilanControle { public System.Text.StringBuilder r; public int fautes; public string dossier; }
     private void Verifier(bool vrai, string quoi, ref FenetrePrincipale.BilanControle a)
     {
         // Each check adds one line to the report, and the fault count only goes up.
@@ -151,7 +143,7 @@ public sealed partial class FenetrePrincipale : Window
         var chemins = e.Data.GetFiles()?.Select(x => x.TryGetLocalPath()).Where(x => x != null).ToList()!;
         if (chemins?.Count > 0) await OuvrirFichiers(chemins!);
     }
-    internal static Button GrandBouton(string icone, string titre, string detail, Func<Task> action, bool contour = false)
+    internal static Button Carte(string icone, string titre, string detail, Func<Task> action, bool contour = false)
     {
         var grille = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
         grille.Children.Add(new Border { Child = Icone(icone, contour, 26), VerticalAlignment = VerticalAlignment.Center });

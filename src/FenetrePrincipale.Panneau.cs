@@ -214,7 +214,7 @@ public sealed partial class FenetrePrincipale : Window
                 liste.Add((c, new Rect(a, b).Normalize()));
             }
         }
-        return zonesChamps.TryGetValue(page, out var ls) ? ls.Select(x => x.zone) : System.Array.Empty<Rect>();
+        return zonesChamps.TryGetValue(page, out var ls) ? ls.Select(x => x.Zone) : System.Array.Empty<Rect>();
     }
 
     /// <summary>Le champ du formulaire dont la zone est sous <paramref name="p"/> sur la page
@@ -226,10 +226,10 @@ public sealed partial class FenetrePrincipale : Window
         // otherwise be stale or empty.
         ZonesChamps(page);
         if (!zonesChamps.TryGetValue(page, out var liste)) return;
-        // When zones overlap, the first field in document order wins. A default tuple has c ==
+        // When zones overlap, the first field in document order wins. A default tuple has Champ ==
         // null, which is how "nothing under the point" is detected.
-        var champ = liste.FirstOrDefault(x => x.zone.Contains(p));
-        if (champ.c == null || !controlesChamps.TryGetValue(champ.c.Nom, out var contrôle)) return;
+        var champ = liste.FirstOrDefault(x => x.Zone.Contains(p));
+        if (champ.Champ == null || !controlesChamps.TryGetValue(champ.Champ.Nom, out var contrôle)) return;
         // A checkbox is toggled in place only when the document can be modified; otherwise, like
         // every other control, it is only scrolled into view and focused.
         if (contrôle is CheckBox x && Doc.Modifiable) { x.IsChecked = x.IsChecked != true; return; }
@@ -329,7 +329,7 @@ public sealed partial class FenetrePrincipale : Window
 
     /// <summary>Les occurrences trouvées, page par page, avec celle qui est courante.</summary>
     public IEnumerable<(int page, List<Rect> quads, bool actuelle)> Trouves() =>
-        trouves.Select((t, i) => (t.page, t.quads, i == trouveActuel));
+        trouves.Select((t, i) => (t.Page, t.Zones, i == trouveActuel));
 
     /// <summary>Le texte sans accents et en minuscules, caractère pour caractère (même longueur).</summary>
     private static string Simplifier(string s)

@@ -472,6 +472,33 @@ public sealed partial class FenetrePrincipale : Window
         ApresChangement(false);
     }
 
+    /// <summary>Outil Image : une image choisie, posée au centre du clic, ses proportions gardées.</summary>
+    public async Task PoserImage(int page, Point p)
+    {
+        var chemins = await Choisir(L.T("choix.image"), false, TypesImages);
+        if (chemins.Count == 0 || Doc == null) return;
+        ObjImage o;
+        try
+        {
+            var octets = ImagePourPdf(chemins[0]);
+            using var bmp = new Bitmap(new MemoryStream(octets));
+            // Un point par pixel, au plus 200 points de côté.
+            double l = bmp.PixelSize.Width, h = bmp.PixelSize.Height;
+            double e = Math.Min(1, 200 / Math.Max(l, h));
+            o = new ObjImage { Octets = octets, Zone = new Rect(p.X - l * e / 2, p.Y - h * e / 2, l * e, h * e) };
+        }
+        catch (Exception ex)
+        {
+            await Dialogue.Info(this, L.T("erreur.image") + "\n\n" + ex.Message);
+            return;
+        }
+        Doc.Memoriser();
+        Doc.Objets[page].Add(o);
+        ChoisirOutil(Outil.Selection);
+        Choisir(o, page);
+        ApresChangement(false);
+    }
+
     /// <summary>Ouvre la fenêtre de signature ; retourne si une signature a été tracée.</summary>
     private async Task<bool> NouvelleSignature(bool puisOutil = false)
     {

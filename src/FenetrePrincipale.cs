@@ -77,7 +77,7 @@ public sealed partial class FenetrePrincipale : Window
                 await Dialogue.Info(this, L.F("erreur.pdf", Path.GetFileName(chemin), code));
                 return (null, null, null);
             }
-            mdp = await Dialogue.Saisie(this, L.F(essai == 0 ? "question.mdp" : "question.mdpFaux", Path.GetFileName(chemin)), "", secret: true);
+            mdp = await Dialogue.Saisie(this, L.F(essai == 0 ? "question.mdp" : "question.mdpFaux", Path.GetFileName(chemin)), "", cache: true);
             if (mdp == null) return (null, null, null);
         }
     }
@@ -466,7 +466,7 @@ public sealed partial class FenetrePrincipale : Window
         if (Doc == null || !Doc.Modifiable) return;
         // An empty string is accepted and shows the no-protection message. The password only takes
         // effect at the next save.
-        string? mdp = await Dialogue.Saisie(this, Doc.MotDePasse.Length > 0 ? L.T("question.protegerDeja") : L.T("question.proteger"), "", secret: true, nouveau: true);
+        string? mdp = await Dialogue.Saisie(this, Doc.MotDePasse.Length > 0 ? L.T("question.protegerDeja") : L.T("question.proteger"), "", cache: true, confirmer: true);
         if (mdp == null) return;
         Doc.Memoriser();
         Doc.MotDePasse = mdp;

@@ -22,7 +22,7 @@ public static class Fenetres
     public const double RatioSignature = 0.38461538461538464;
     const double LargeurPad = 520, HauteurPad = 200;
 
-    public static async Task<(List<List<double[]>>, string)?>
+    public static async Task<(List<List<double[]>> Traits, string Couleur)?>
         Signature(Window parent)
     {
         var w = Dialogue.Fenetre(parent, 580, L.T("signature.titre"));
@@ -374,6 +374,10 @@ public static class Fenetres
         // page.
         return r.Count > 0 ? r : null;
     }
+
+    public static Task Raccourcis(Window parent) => Dialogue.Info(parent, L.T("aide.raccourcis"));
+
+    public static Task APropos(Window parent) => Dialogue.Info(parent, L.F("aide.apropos", Program.Version));
 
     internal static TextBlock adu(string t) => Themes.Lier(new TextBlock
     {

@@ -147,6 +147,7 @@ public static class L
         ["accueil.signer"]=new[]{"Signer un PDF","Sign a PDF"}, ["accueil.signer.detail"]=new[]{"Ouvrir un PDF et y poser sa signature","Open a PDF and add your signature"},
         ["accueil.glisser"]=new[]{"Vous pouvez aussi glisser un PDF, des images ou un document dans cette fenêtre.","You can also drop a PDF, images or a document onto this window."},
         ["accueil.recents"]=new[]{"Ouverts récemment","Recently opened"},
+        ["accueil.bientot"]=new[]{"Pour signer : ouvrez le PDF, puis prenez l'outil Signature (S) et cliquez sur la page.","To sign: open the PDF, then pick the Signature tool (S) and click on the page."},
 
         ["barre.ouvrir"]=new[]{"Ouvrir","Open"}, ["barre.enregistrer"]=new[]{"Enregistrer","Save"},
         ["barre.annuler"]=new[]{"Annuler","Undo"}, ["barre.refaire"]=new[]{"Rétablir","Redo"},

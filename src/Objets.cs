@@ -334,7 +334,7 @@ public sealed class ObjTrait : Objet
     public override Objet Copie() => new ObjTrait { Couleur = Couleur, Epaisseur = Epaisseur, EstSignature = EstSignature, Traits = Traits.Select(t => t.ToList()).ToList() };
 }
 
-public enum Forme { Rectangle, Ellipse, Ligne, Fleche, Cacher, Blanc }
+public enum Forme { Rectangle, Ellipse, Ligne, Fleche, Cacher, Blanc, Coche, Croix }
 
 public sealed class ObjForme : Objet
 {

@@ -132,7 +132,7 @@ public static class Program
 
             // --- ajouter des pages blanches (A4) et un PDF ---
             doc.PagesBlanches(1, 2, 595.28, 841.89);
-            Ok(doc.Pages == 5 && Math.Abs(doc.Taille(1).W - 595.28) < 0.1 && PdfiumDoc.Chaine(doc.Texte(1)).Trim().Length == 0,
+            Ok(doc.Pages == 5 && Math.Abs(doc.Taille(1).Largeur - 595.28) < 0.1 && PdfiumDoc.Chaine(doc.Texte(1)).Trim().Length == 0,
                "Deux pages blanches A4");
             var ajout = doc.Inserer(source, doc.Pages);
             Ok(ajout == 3 && doc.Pages == 8, $"Insérer un PDF : +{ajout} → {doc.Pages}");
