@@ -143,6 +143,7 @@ public sealed partial class FenetrePrincipale : Window
                 r.Langue = code;
                 L.Choisir(code);
                 Construire();
+                ChoisirOutil(Outil);
                 r.Enregistrer();
             };
             langue.Items.Add(item);

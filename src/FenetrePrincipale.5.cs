@@ -99,10 +99,12 @@ public sealed partial class FenetrePrincipale : Window
     /// <summary>Les miniatures montrent les pages choisies (bordure) et la page active (fond).</summary>
     private void MettreAJourMinisChoix()
     {
+        // Une teinte de l'accent, lisible dans les trois thèmes.
+        var actif = new SolidColorBrush(Color.FromArgb(40, Themes.Accent.R, Themes.Accent.G, Themes.Accent.B));
         for (int i = 0; i < minis.Count; i++)
         {
             minis[i].BorderBrush = pagesChoisies.Contains(i) ? Themes.PinceauAccent : Brushes.Transparent;
-            minis[i].Background = i == pageActive ? Themes.Pinceau("pf.Survol") : Brushes.Transparent;
+            minis[i].Background = i == pageActive ? actif : Brushes.Transparent;
         }
     }
 

@@ -196,9 +196,9 @@ public sealed partial class FenetrePrincipale : Window
     {
         string ext = Path.GetExtension(chemin).ToLowerInvariant();
         byte[] octets = File.ReadAllBytes(chemin);
-        // JPEG and PNG are passed as they are. Other formats are decoded and re-encoded through
-        // Bitmap.Save.
-        if (ext == ".jpg" || ext == ".jpeg" || ext == ".png") return octets;
+        // JPEG is passed as it is. Other formats, PNG included (PDFsharp reads no 16-bit PNG), are
+        // decoded and re-encoded through Bitmap.Save.
+        if (ext == ".jpg" || ext == ".jpeg") return octets;
         using var bitmap = new Bitmap(new MemoryStream(octets));
         using var ms = new MemoryStream();
         bitmap.Save(ms);

@@ -657,12 +657,13 @@ public sealed class VuePage : Canvas
         // position.
         Canvas.SetLeft(boite, t.Position.X * E - 1);
         Canvas.SetTop(boite, t.Position.Y * E - 1);
-        boite.KeyDown += (_, e) =>
+        // En tunnel : la boîte, qui accepte Entrée, ajouterait sinon une ligne au lieu de finir.
+        boite.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Escape) { e.Handled = true; TerminerEdition(); }
             else if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control))
             { e.Handled = true; TerminerEdition(); }
-        };
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // Deferred so focus that moves inside the box or comes straight back does not end the
         // edit; the check runs after focus has settled.
         boite.LostFocus += (_, _) => Dispatcher.UIThread.Post(
