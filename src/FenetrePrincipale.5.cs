@@ -176,6 +176,7 @@ public sealed partial class FenetrePrincipale : Window
             if (p.Y < r.Y + r.Height / 2) { vers = i; break; }
         }
         glisseVers = vers;
+        MettreAJourMinisChoix();   // la trace d'avant s'efface
         for (int i = 0; i < minis.Count; i++)
         {
             // UNE trace nette : en haut de la miniature visée, et en bas de la dernière

@@ -75,6 +75,13 @@ public static class PdfOutils
         foreach (var p in anciennes.Where(p => !voulues.Contains(p))) doc.Pages.Remove(p);
         for (var k = 0; k < voulues.Count; k++)
             doc.Pages.MovePage(doc.Pages.ToList<PdfPage>().IndexOf(voulues[k]), k);
+        // Les champs des pages supprimées quittent aussi le formulaire.
+        var annots = voulues.SelectMany(p => p.Elements.GetArray("/Annots")?.Elements ?? Enumerable.Empty<PdfItem>())
+            .Select(Dict).ToHashSet();
+        bool Present(PdfDictionary? d) => d != null && (annots.Contains(d)
+            || d.Elements.GetArray("/Kids")?.Elements.Any(k => Present(Dict(k))) == true);
+        var champs = Dict(doc.Internals.Catalog.Elements["/AcroForm"])?.Elements.GetArray("/Fields");
+        foreach (var c in champs?.Elements.Where(c => !Present(Dict(c))).ToList() ?? []) champs!.Elements.Remove(c);
         return Octets(doc);
     }
 

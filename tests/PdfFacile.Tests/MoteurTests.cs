@@ -1,3 +1,5 @@
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 
 namespace PdfFacile.Tests;
@@ -111,5 +113,88 @@ public class MoteurTests
         Assert.True(pdf != null, erreur);
         using var doc = DocumentPdf.Nouveau(pdf!);
         Assert.Contains("Liste des courses", PdfiumDoc.Chaine(doc.Texte(0)));
+    }
+}
+
+/// <summary>Les formulaires : listes et boutons radio remplis, champs qui suivent leurs pages.</summary>
+public class FormulaireTests
+{
+    static PdfDictionary Widget(PdfDocument doc, PdfPage page, double y, PdfDictionary? apparences = null)
+    {
+        var w = new PdfDictionary(doc);
+        w.Elements["/Type"] = new PdfName("/Annot");
+        w.Elements["/Subtype"] = new PdfName("/Widget");
+        w.Elements["/Rect"] = new PdfArray(doc, new PdfReal(100), new PdfReal(y), new PdfReal(200), new PdfReal(y + 20));
+        w.Elements["/P"] = page.Reference;
+        if (apparences != null) w.Elements["/AP"] = apparences;
+        doc.Internals.AddObject(w);
+        page.Elements.GetArray("/Annots")!.Elements.Add(w.Reference);
+        return w;
+    }
+
+    static PdfDictionary Apparences(PdfDocument doc, string etat)
+    {
+        var n = new PdfDictionary(doc);
+        foreach (var nom in new[] { etat, "Off" })
+        {
+            var forme = new PdfDictionary(doc);
+            forme.CreateStream([]);
+            doc.Internals.AddObject(forme);
+            n.Elements["/" + nom] = forme.Reference;
+        }
+        var ap = new PdfDictionary(doc);
+        ap.Elements["/N"] = n;
+        return ap;
+    }
+
+    /// <summary>Le formulaire d'essai, plus une liste déroulante et deux boutons radio.</summary>
+    static byte[] Formulaire()
+    {
+        using var doc = PdfReader.Open(new MemoryStream(Program.FormulaireEssai()), PdfDocumentOpenMode.Modify);
+        var page = doc.Pages[0];
+        var champs = ((PdfDictionary)((PdfReference)doc.Internals.Catalog.Elements["/AcroForm"]!).Value).Elements.GetArray("/Fields")!;
+        var liste = Widget(doc, page, 500);
+        liste.Elements["/FT"] = new PdfName("/Ch");
+        liste.Elements["/T"] = new PdfString("pays");
+        liste.Elements["/Ff"] = new PdfInteger(1 << 17);
+        liste.Elements["/Opt"] = new PdfArray(doc, new PdfString("Canada"), new PdfString("France"));
+        liste.Elements["/V"] = new PdfString("Canada");
+        var radio = new PdfDictionary(doc);
+        radio.Elements["/FT"] = new PdfName("/Btn");
+        radio.Elements["/T"] = new PdfString("taille");
+        radio.Elements["/Ff"] = new PdfInteger(1 << 15);
+        radio.Elements["/Kids"] = new PdfArray(doc, Widget(doc, page, 400, Apparences(doc, "S")).Reference,
+            Widget(doc, page, 370, Apparences(doc, "L")).Reference);
+        doc.Internals.AddObject(radio);
+        champs.Elements.Add(liste.Reference);
+        champs.Elements.Add(radio.Reference);
+        return PdfOutils.Octets(doc);
+    }
+
+    [Fact]
+    public void Liste_et_radio_remplies_puis_relues()
+    {
+        var pdf = Formulaire();
+        var champs = PdfOutils.Champs(pdf);
+        var pays = champs.Single(c => c.Nom == "pays");
+        var taille = champs.Single(c => c.Nom == "taille");
+        Assert.Equal(("choix", "Canada"), (pays.Sorte, pays.Valeur));
+        Assert.Equal(["Canada", "France"], pays.Options);
+        Assert.Equal(("radio", null), (taille.Sorte, taille.Valeur));
+        Assert.Equal(["S", "L"], taille.Options);
+
+        pays.Valeur = "France";
+        taille.Valeur = "L";
+        var relus = PdfOutils.Champs(PdfOutils.Remplir(pdf, champs));
+        Assert.Equal("France", relus.Single(c => c.Nom == "pays").Valeur);
+        Assert.Equal("L", relus.Single(c => c.Nom == "taille").Valeur);
+    }
+
+    [Fact]
+    public void Champs_suivent_leurs_pages()
+    {
+        var deux = PdfOutils.PagesBlanches(Program.FormulaireEssai(), 0, 1, 612, 792);
+        Assert.All(PdfOutils.Champs(deux), c => Assert.Equal(1, c.Page));
+        Assert.Empty(PdfOutils.Champs(PdfOutils.Reordonner(deux, [0])));
     }
 }
