@@ -416,6 +416,12 @@ public sealed partial class FenetrePrincipale : Window
     private void AllerPage(int i)
     {
         if (Doc == null || vues.Count == 0) return;
+        // Des vues tout juste refaites n'ont pas encore leur place : on y revient après la mise en page.
+        if (!pagesPanel.IsArrangeValid)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => AllerPage(i), Avalonia.Threading.DispatcherPriority.Background);
+            return;
+        }
         // Out-of-range indices from PageUp on the first page or PageDown on the last are clamped
         // rather than ignored.
         i = Math.Clamp(i, 0, vues.Count - 1);
