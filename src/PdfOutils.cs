@@ -75,14 +75,18 @@ public static class PdfOutils
         foreach (var p in anciennes.Where(p => !voulues.Contains(p))) doc.Pages.Remove(p);
         for (var k = 0; k < voulues.Count; k++)
             doc.Pages.MovePage(doc.Pages.ToList<PdfPage>().IndexOf(voulues[k]), k);
-        // Les champs des pages supprimées quittent aussi le formulaire.
-        var annots = voulues.SelectMany(p => p.Elements.GetArray("/Annots")?.Elements ?? Enumerable.Empty<PdfItem>())
-            .Select(Dict).ToHashSet();
+        SansChampsOrphelins(doc);
+        return Octets(doc);
+    }
+
+    /// <summary>Les champs dont aucun widget n'est plus sur une page quittent le formulaire.</summary>
+    static void SansChampsOrphelins(PdfDocument doc)
+    {
+        var annots = doc.Pages.ToList<PdfPage>().SelectMany(Annotations).ToHashSet();
         bool Present(PdfDictionary? d) => d != null && (annots.Contains(d)
             || d.Elements.GetArray("/Kids")?.Elements.Any(k => Present(Dict(k))) == true);
-        var champs = Dict(doc.Internals.Catalog.Elements["/AcroForm"])?.Elements.GetArray("/Fields");
+        var champs = Formulaire(doc)?.Elements.GetArray("/Fields");
         foreach (var c in champs?.Elements.Where(c => !Present(Dict(c))).ToList() ?? []) champs!.Elements.Remove(c);
-        return Octets(doc);
     }
 
     public static byte[] Extraire(byte[] pdf, IEnumerable<int> pages) => Reordonner(pdf, pages.ToList());
@@ -153,7 +157,7 @@ public static class PdfOutils
         using var doc = Lire(pdf);
         var voulus = new Dictionary<string, Champ>();
         foreach (var c in champs) voulus[c.Nom] = c;
-        var da = Dict(doc.Internals.Catalog.Elements["/AcroForm"])?.Elements.GetString("/DA") ?? "";
+        var da = Formulaire(doc)?.Elements.GetString("/DA") ?? "";
         foreach (var (c, d, widgets) in Feuilles(doc))
         {
             if (!voulus.TryGetValue(c.Nom, out var v) || c.LectureSeule) continue;
@@ -180,6 +184,11 @@ public static class PdfOutils
 
     static PdfDictionary? Dict(PdfItem? item) => (item is PdfReference r ? r.Value : item) as PdfDictionary;
 
+    static PdfDictionary? Formulaire(PdfDocument doc) => Dict(doc.Internals.Catalog.Elements["/AcroForm"]);
+
+    static IEnumerable<PdfDictionary> Annotations(PdfPage page) =>
+        (page.Elements.GetArray("/Annots")?.Elements ?? Enumerable.Empty<PdfItem>()).Select(Dict).OfType<PdfDictionary>();
+
     /// <summary>Les états « coché » d'un widget : les apparences autres que /Off.</summary>
     static IEnumerable<string> Etats(PdfDictionary widget) =>
         Dict(Dict(widget.Elements["/AP"])?.Elements["/N"])?.Elements.Keys.Where(k => k != "/Off").Select(k => k[1..]) ?? [];
@@ -190,8 +199,7 @@ public static class PdfOutils
         var r = new List<(Champ, PdfDictionary, List<PdfDictionary>)>();
         var pages = new Dictionary<PdfDictionary, int>();
         for (var i = 0; i < doc.PageCount; i++)
-            foreach (var a in doc.Pages[i].Elements.GetArray("/Annots")?.Elements ?? Enumerable.Empty<PdfItem>())
-                if (Dict(a) is { } w) pages.TryAdd(w, i);
+            foreach (var w in Annotations(doc.Pages[i])) pages.TryAdd(w, i);
 
         void Visiter(PdfArray? kids, string parent, string type, int drapeaux)
         {
@@ -243,7 +251,7 @@ public static class PdfOutils
                 r.Add((c, d, widgets));
             }
         }
-        Visiter(Dict(doc.Internals.Catalog.Elements["/AcroForm"])?.Elements.GetArray("/Fields"), "", "", 0);
+        Visiter(Formulaire(doc)?.Elements.GetArray("/Fields"), "", "", 0);
         return r;
     }
 
