@@ -317,6 +317,8 @@ public static class PdfOutils
             g.MultiplyTransform(new XMatrix(m[0], -m[1], m[2], -m[3], m[4], page.Height.Point - m[5]));
             foreach (var o in objets[i]) o.Ecrire(g);
         }
+        // Une page aplatie a perdu ses widgets : les valeurs de ses champs ne restent pas dans le fichier.
+        SansChampsOrphelins(doc);
         if (!string.IsNullOrEmpty(motDePasse))
         {
             doc.SecuritySettings.UserPassword = motDePasse;

@@ -196,5 +196,9 @@ public class FormulaireTests
         var deux = PdfOutils.PagesBlanches(Program.FormulaireEssai(), 0, 1, 612, 792);
         Assert.All(PdfOutils.Champs(deux), c => Assert.Equal(1, c.Page));
         Assert.Empty(PdfOutils.Champs(PdfOutils.Reordonner(deux, [0])));
+        // Une page cachée devient une image : ses champs, et leurs valeurs, s'en vont avec son texte.
+        using var doc = DocumentPdf.Ouvrir(deux, null, null, out _);
+        doc.Objets[1].Add(new ObjForme { Sorte = Forme.Cacher, A = new(90, 80), B = new(420, 130) });
+        Assert.Empty(PdfOutils.Champs(doc.Final()));
     }
 }
