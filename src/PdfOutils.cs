@@ -298,24 +298,27 @@ public static class PdfOutils
 
     /// <summary>
     /// Les objets déposés écrits dans leurs pages, là où ils se voient (PdfiumDoc.VersPdf passe de la page
-    /// vue au PDF) ; une page qui a un cache devient son image, caches peints dedans. Chiffré si mot de passe.
+    /// vue au PDF) ; une page qui a un cache devient son image, objets et caches peints dedans. Chiffré si mot de passe.
     /// </summary>
     public static byte[] Final(byte[] pdf, PdfiumDoc rendu, List<List<Objet>> objets, string? motDePasse)
     {
         using var doc = Lire(pdf);
+        var caches = Enumerable.Range(0, Math.Min(doc.PageCount, objets.Count))
+            .Where(i => objets[i].OfType<ObjForme>().Any(o => o.EstCache)).ToList();
+        // Une page cachée est d'abord écrite avec ses objets dans un brouillon, que PDFium dessine pour l'aplatir.
+        using var brouillon = caches.Count > 0 ? Lire(pdf) : null;
+        foreach (var i in caches) Ecrire(brouillon!.Pages[i], rendu.VersPdf(i), objets[i]);
+        using var dessin = brouillon != null ? PdfiumDoc.Ouvrir(Octets(brouillon), null, out _) : null;
         for (var i = 0; i < doc.PageCount && i < objets.Count; i++)
         {
             if (objets[i].Count == 0) continue;
             var page = doc.Pages[i];
+            if (!caches.Contains(i)) { Ecrire(page, rendu.VersPdf(i), objets[i]); continue; }
             var (l, h) = rendu.Taille(i);
-            using var fond = objets[i].OfType<ObjForme>().Any(o => o.EstCache) ? Aplatir(page, rendu, i, objets[i]) : null;
-            // La page aplatie n'est plus tournée : le haut de la page vue est celui du PDF.
-            var m = fond != null ? [1, 0, 0, -1, 0, h] : rendu.VersPdf(i);
+            using var fond = Aplatir(page, dessin!, i, objets[i]);
+            // La page aplatie n'est plus tournée : son image la couvre depuis le haut.
             using var g = XGraphics.FromPdfPage(page);
-            if (fond != null) g.DrawImage(fond, 0, 0, l, h);
-            // XGraphics compte y vers le bas depuis le haut de la MediaBox.
-            g.MultiplyTransform(new XMatrix(m[0], -m[1], m[2], -m[3], m[4], page.Height.Point - m[5]));
-            foreach (var o in objets[i]) o.Ecrire(g);
+            g.DrawImage(fond, 0, 0, l, h);
         }
         // Une page aplatie a perdu ses widgets : les valeurs de ses champs ne restent pas dans le fichier.
         SansChampsOrphelins(doc);
@@ -325,6 +328,15 @@ public static class PdfOutils
             doc.SecuritySettings.OwnerPassword = motDePasse;
         }
         return Octets(doc);
+    }
+
+    /// <summary>Les objets écrits dans la page ; m passe de la page vue au PDF.</summary>
+    static void Ecrire(PdfPage page, double[] m, List<Objet> objets)
+    {
+        using var g = XGraphics.FromPdfPage(page);
+        // XGraphics compte y vers le bas depuis le haut de la MediaBox.
+        g.MultiplyTransform(new XMatrix(m[0], -m[1], m[2], -m[3], m[4], page.Height.Point - m[5]));
+        foreach (var o in objets) o.Ecrire(g);
     }
 
     /// <summary>La page vidée (contenu, ressources, annotations), à plat ; rend son image par PDFium, caches en noir.</summary>

@@ -105,6 +105,24 @@ public class MoteurTests
     }
 
     [Fact]
+    public void Page_cachee_devient_image_avec_ses_objets()
+    {
+        using var doc = DocumentPdf.Ouvrir(Program.SourceEssai(), null, null, out _);
+        doc.Objets[0].Add(new ObjTexte { Position = new(100, 600), Texte = "Note privée", Taille = 16 });
+        doc.Objets[0].Add(new ObjForme { Sorte = Forme.Cacher, A = new(90, 590), B = new(300, 630) });
+        doc.Objets[0].Add(new ObjForme { Sorte = Forme.Rectangle, A = new(400, 600), B = new(500, 650), Plein = true,
+                                         Couleur = Avalonia.Media.Colors.Red });
+        doc.Objets[1].Add(new ObjTexte { Position = new(100, 600), Texte = "Note gardée", Taille = 16 });
+        var final = doc.Final();
+        Assert.Equal("", Commun.Texte(final, 0).Trim());
+        Assert.Contains("Note gardée", Commun.Texte(final, 1));
+        using var f = PdfiumDoc.Ouvrir(final, null, out _)!;
+        var px = f.Dessiner(0, 612, 792)!;
+        var rouge = (625 * 612 + 450) * 4;                  // le rectangle, hors du cache, reste dans l'image
+        Assert.True(px[rouge + 2] > 200 && px[rouge + 1] < 60 && px[rouge] < 60);
+    }
+
+    [Fact]
     public void Document_texte_converti_par_LibreOffice()
     {
         var txt = Path.Combine(Commun.Dossier("document"), "note.txt");
