@@ -107,7 +107,7 @@ public static class Dialogue
         ok.Click += (_, _) =>
         {
             // The dialogue stays open on a mismatch; only the message is shown.
-            if (confirmer && boite.Text != boite2.Text) { erreur.IsVisible = true; return; }
+            if (confirmer && (boite.Text ?? "") != (boite2.Text ?? "")) { erreur.IsVisible = true; return; }
             // A null Text becomes "", so null is returned only on cancel or Escape.
             resultat = boite.Text ?? "";
             f.Close();

@@ -152,7 +152,7 @@ public sealed partial class FenetrePrincipale : Window
         var affichage = Groupe("menu.affichage",
             Item("menu.zoomPlus", () => Zoomer(1.2), "Ctrl+OemPlus", Edition),
             Item("menu.zoomMoins", () => Zoomer(1 / 1.2), "Ctrl+OemMinus", Edition),
-            Item("menu.tailleReelle", () => ChangerZoom(1), "Ctrl+D0", Edition),
+            Item("menu.tailleReelle", () => { modeZoom = "libre"; ChangerZoom(1); }, "Ctrl+D0", Edition),
             Item("menu.largeur", () => ZoomMode("largeur"), null, Edition),
             Item("menu.pageEntiere", () => ZoomMode("page"), null, Edition),
             new Separator(),

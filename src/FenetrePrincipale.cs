@@ -126,6 +126,7 @@ public sealed partial class FenetrePrincipale : Window
     {
         if (Doc == null) return true;
         EditionTexte?.TerminerEdition();
+        FocusManager?.ClearFocus();         // une case du panneau quittée : sa valeur est remplie
         if (Doc.Modifie && Doc.Modifiable)
         {
             int choix = await Dialogue.Choix(this, L.F("question.enregistrer", Doc.Nom),
@@ -309,6 +310,7 @@ public sealed partial class FenetrePrincipale : Window
         if (Doc == null) return false;
         if (!Doc.Modifiable) { MessageLectureSeule(); return false; }
         EditionTexte?.TerminerEdition();
+        FocusManager?.ClearFocus();         // une case du panneau quittée : sa valeur est remplie
         string? chemin = Doc.Chemin;
         if (sous || chemin == null)
         {
@@ -478,6 +480,7 @@ public sealed partial class FenetrePrincipale : Window
     {
         if (Doc == null) return;
         EditionTexte?.TerminerEdition();
+        FocusManager?.ClearFocus();         // une case du panneau quittée : sa valeur est remplie
         try
         {
             var doc = Doc;

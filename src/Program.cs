@@ -72,7 +72,9 @@ public static class Program
             else if (capture is not null)                                      // deux secondes et demie laissent le rendu se faire
             {
                 var outil = Option(args, "--outil");
-                if (outil is not null && Enum.TryParse<Outil>(outil, true, out var o)) f.ChoisirOutil(o);
+                // Choisi après le passage posté par Installer, qui remet l'outil de sélection.
+                if (outil is not null && Enum.TryParse<Outil>(outil, true, out var o))
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() => f.ChoisirOutil(o), Avalonia.Threading.DispatcherPriority.Background);
                 await Task.Delay(2500);
                 Photo(f, capture);
                 f.Close();
