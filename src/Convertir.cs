@@ -45,16 +45,17 @@ public static class Convertir
                                           "--convert-to", "pdf", "--outdir", temp, chemin })
                     info.ArgumentList.Add(a);
                 using var processus = Process.Start(info)!;
-                // Standard output is drained before waiting so a full pipe cannot block the
-                // process; standard error is read only after exit or kill.
-                processus.StandardOutput.ReadToEnd();
+                // Both pipes are drained in the background while waiting, so a full pipe cannot
+                // block the process and the timeout below still applies.
+                processus.StandardOutput.ReadToEndAsync();
+                var erreurs = processus.StandardError.ReadToEndAsync();
                 // After 180 seconds the whole process tree is killed; a PDF written before that is
                 // still accepted by the check below.
                 if (!processus.WaitForExit(180_000))
                     try { processus.Kill(true); } catch { /* déjà terminé */ }
                 if (File.Exists(sortie))
                     return (File.ReadAllBytes(sortie), null);
-                raisons.Add("LibreOffice : " + processus.StandardError.ReadToEnd().Trim());
+                raisons.Add("LibreOffice : " + erreurs.Result.Trim());
             }
             // An empty list means neither Office nor LibreOffice was found, which gets its own
             // message instead of a conversion failure.
