@@ -157,6 +157,8 @@ public sealed class PdfiumDoc : IDisposable
         {
             var (L, H) = tailles[page];
             var p = Natif.FPDF_LoadPage(doc, page);
+            // A page that pdfium cannot load, or a closed document, maps as an unrotated page.
+            if (p == 0) return [1, 0, 0, -1, 0, H];
             try
             {
                 // Three device corners on a 100000-pixel grid: origin, right edge, bottom edge;

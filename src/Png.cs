@@ -39,13 +39,16 @@ public static class Png
     static uint[]? table;
     static uint Crc(uint c, byte[] data)
     {
-        // The table is built lazily on first use and shared by all later calls.
-        if (table is null)
+        // The table is built lazily on first use and shared by all later calls; it is filled
+        // before it is published, so another thread never sees it half built.
+        var t = table;
+        if (t is null)
         {
-            table = new uint[256];                  // table CRC-32
-            for (uint n = 0; n < 256; n++) { uint k = n; for (int j = 0; j < 8; j++) k = (k & 1) != 0 ? 0xEDB88320u ^ (k >> 1) : k >> 1; table[n] = k; }
+            t = new uint[256];                      // table CRC-32
+            for (uint n = 0; n < 256; n++) { uint k = n; for (int j = 0; j < 8; j++) k = (k & 1) != 0 ? 0xEDB88320u ^ (k >> 1) : k >> 1; t[n] = k; }
+            table = t;
         }
-        foreach (byte b in data) c = table[(c ^ b) & 0xFF] ^ (c >> 8);
+        foreach (byte b in data) c = t[(c ^ b) & 0xFF] ^ (c >> 8);
         return c;
     }
 }
