@@ -230,9 +230,9 @@ public sealed partial class FenetrePrincipale : Window
         // null, which is how "nothing under the point" is detected.
         var champ = liste.FirstOrDefault(x => x.Zone.Contains(p));
         if (champ.Champ == null || !controlesChamps.TryGetValue(champ.Champ.Nom, out var contrôle)) return;
-        // A checkbox is toggled in place only when the document can be modified; otherwise, like
-        // every other control, it is only scrolled into view and focused.
-        if (contrôle is CheckBox x && Doc.Modifiable) { x.IsChecked = x.IsChecked != true; return; }
+        // A checkbox is toggled in place only when the document and the field can be modified;
+        // otherwise, like every other control, it is only scrolled into view and focused.
+        if (contrôle is CheckBox x && Doc.Modifiable && !champ.Champ.LectureSeule) { x.IsChecked = x.IsChecked != true; return; }
         contrôle.BringIntoView();
         contrôle.Focus();
     }
@@ -340,7 +340,8 @@ public sealed partial class FenetrePrincipale : Window
             // FormD splits an accented letter into its base letter followed by combining marks;
             // only the base is kept, so "É" becomes "e". One character in gives exactly one out,
             // so indexes found in the simplified text line up with the original.
-            var decompose = ch.ToString().Normalize(NormalizationForm.FormD);
+            // A half of a surrogate pair cannot be normalized alone; it is kept as it is.
+            var decompose = char.IsSurrogate(ch) ? "" : ch.ToString().Normalize(NormalizationForm.FormD);
             sb.Append(char.ToLowerInvariant(decompose.Length > 0 ? decompose[0] : ch));
         }
         return sb.ToString();

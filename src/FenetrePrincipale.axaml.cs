@@ -120,6 +120,8 @@ public sealed partial class FenetrePrincipale : Window
         Verifier(trouveActuel == 1, "Résultat suivant");
         await Attendre(600);
         Capture("03-recherche");
+        Chercher("QUEBEC 😀", 0, true);
+        Verifier(trouves.Count == 0, "Rechercher un texte avec un emoji");
         Chercher("", 0, true);
 
         Doc!.Memoriser();
@@ -135,6 +137,19 @@ public sealed partial class FenetrePrincipale : Window
             Choisir(o, 0);
             Verifier(panneau.Children.Count >= 3, $"Panneau pour {o.GetType().Name} : {panneau.Children.Count} éléments");
         }
+        // Un texte neuf encore en saisie est gardé quand on passe à la modification d'un autre.
+        ChoisirOutil(Outil.Texte);
+        var vue = vues[0];
+        vue.RaiseEvent(new PointerPressedEventArgs(vue, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), this,
+            vue.TranslatePoint(new Point(300 * Echelle, 150 * Echelle), this) ?? default, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+        var boiteNeuve = vue.Children.OfType<TextBox>().FirstOrDefault();
+        if (boiteNeuve != null) boiteNeuve.Text = "Texte neuf";
+        vue.Editer(texte);
+        vue.TerminerEdition();
+        Verifier(Doc.Objets[0].OfType<ObjTexte>().Any(o => o.Texte == "Texte neuf"), "Texte neuf gardé en modifiant un autre texte");
+        Annuler();
+        ChoisirOutil(Outil.Selection);
         Choisir(texte, 0);
         await Attendre(600);
         Capture("04-ajouts");
@@ -233,6 +248,15 @@ public sealed partial class FenetrePrincipale : Window
         Verifier(remplis.FirstOrDefault(x => x.Nom == "nom")?.Valeur == "Zoé-Hélène Gagné", "Champ de texte rempli");
         Verifier(remplis.FirstOrDefault(x => x.Nom == "accord")?.Coche ?? false, "Case cochée en cliquant sur la page");
         Capture("07-formulaire");
+        // Une case en lecture seule ne change pas d'un clic sur la page.
+        var accord = champs.FirstOrDefault(x => x.Nom == "accord");
+        if (accord != null && zones.Count > 0)
+        {
+            accord.LectureSeule = true;
+            ConstruirePanneau();
+            ChampClique(0, zones.OrderBy(x => x.Width).First().Center);
+            Verifier(accord.Coche && controlesChamps["accord"] is CheckBox { IsChecked: true }, "Case en lecture seule laissée telle quelle");
+        }
 
         // Clears the modified flag so the language rebuilds below are not taken as unsaved work.
         Doc.Modifie = false;
@@ -427,7 +451,7 @@ public sealed partial class FenetrePrincipale : Window
     }
     private void Coller()
     {
-        if (objetCopie == null || Doc == null || !Doc.Modifiable) return;
+        if (objetCopie == null || Doc == null || !Doc.Modifiable || Doc.Pages == 0) return;
         var o = objetCopie.Copie();
         // The active page can be out of range after page edits; clamping keeps the paste on an
         // existing page.

@@ -351,9 +351,10 @@ public sealed class ObjForme : Objet
 
     /// <summary>
     /// A horizontal or vertical line would have a frame of zero height or width. The margin, at
-    /// least 3 points, gives it room for handles. Etirer maps A and B against this inflated frame.
+    /// least 3 points, gives it room for handles. Etirer maps A and B against the frames without it.
     /// </summary>
-    public override Rect Cadre => new Rect(A, B).Normalize().Inflate(EstTrait ? Math.Max(Epaisseur * 2, 3) : 0);
+    public override Rect Cadre => new Rect(A, B).Normalize().Inflate(Marge);
+    private double Marge => EstTrait ? Math.Max(Epaisseur * 2, 3) : 0;
     public override bool Toucher(Point p)
     {
         if (!EstTrait) return Cadre.Inflate(3).Contains(p);
@@ -371,7 +372,9 @@ public sealed class ObjForme : Objet
 
     public override void Etirer(Rect nouveau)
     {
-        Rect ancien = Cadre;
+        // The margin stays the same: only the frame inside it is stretched.
+        Rect ancien = Cadre.Deflate(Marge);
+        nouveau = nouveau.Deflate(Marge);
         A = Ramener(A, ancien, nouveau);
         B = Ramener(B, ancien, nouveau);
     }

@@ -212,7 +212,7 @@ public sealed class VuePage : Canvas
         depart = dernier = p;
         memorise = false;
         // Read-only documents still allow the selection tool, so objects and form fields can be
-        // picked without editing.
+        // picked without editing; handles and moves are left to modifiable documents.
         bool verrouille = !Doc.Modifiable && f.Outil != Outil.Selection;
         if (verrouille)
         {
@@ -225,7 +225,7 @@ public sealed class VuePage : Canvas
             {
                 // poignée d’étirement du cadre ?
                 var sel = f.Selection;
-                if (sel != null && f.SelectionPage == Index && sel.PeutEtirer)
+                if (sel != null && f.SelectionPage == Index && sel.PeutEtirer && Doc.Modifiable)
                 {
                     var cadre = Ecran(sel.Cadre).Inflate(3);
                     var pe = e.GetPosition(this);
@@ -245,6 +245,8 @@ public sealed class VuePage : Canvas
                 if (touche != null)
                 {
                     f.Choisir(touche, Index, true);
+                    // Lecture seule : l'objet est choisi, pas déplacé ni modifié.
+                    if (!Doc.Modifiable) break;
                     if (e.ClickCount == 2 && touche is ObjTexte t) { Editer(t); return; }
                     geste = Geste.Deplacer; e.Pointer.Capture(this);
                 }
@@ -621,7 +623,8 @@ public sealed class VuePage : Canvas
         OuvrirBoite(t);
     }
 
-    public void Editer(ObjTexte t) { nouveau = false; OuvrirBoite(t); }
+    // Une nouvelle boîte encore ouverte se termine en nouveau texte avant que l'on en édite un autre.
+    public void Editer(ObjTexte t) { TerminerEdition(); nouveau = false; OuvrirBoite(t); }
 
     private void OuvrirBoite(ObjTexte t)
     {
