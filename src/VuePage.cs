@@ -619,18 +619,17 @@ public sealed class VuePage : Canvas
             Gras = f.GrasOutil, Italique = f.ItaliqueOutil,
             FondBlanc = f.FondBlancOutil
         };
-        nouveau = true;
-        OuvrirBoite(t);
+        OuvrirBoite(t, true);
     }
 
-    // Une nouvelle boîte encore ouverte se termine en nouveau texte avant que l'on en édite un autre.
-    public void Editer(ObjTexte t) { TerminerEdition(); nouveau = false; OuvrirBoite(t); }
+    public void Editer(ObjTexte t) => OuvrirBoite(t, false);
 
-    private void OuvrirBoite(ObjTexte t)
+    private void OuvrirBoite(ObjTexte t, bool neuf)
     {
         // Any edit already in progress is committed before a new box opens, so only one box exists
-        // per page.
+        // per page; it ends as what it was (new or not) before this box says what it is.
         TerminerEdition();
+        nouveau = neuf;
         enEdition = t;
         boite = new TextBox
         {
