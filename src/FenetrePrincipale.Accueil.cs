@@ -18,11 +18,11 @@ namespace PdfFacile
         {
             // Small flat status-bar button; the tooltip carries the full wording and the click
             // runs the given action with no argument.
-            static Button Petit(string t, string bulle, Action l)
+            static Button Petit(string t, string bulle, Action action)
             {
                 var b = new Button { Content = t, Padding = new Thickness(10, 1), Background = Brushes.Transparent,
                     VerticalAlignment = VerticalAlignment.Center };
-                ToolTip.SetTip(b, bulle); b.Click += (_, _) => l(); return b;
+                ToolTip.SetTip(b, bulle); b.Click += (_, _) => action(); return b;
             }
             statutPage = Themes.Lier(new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0) }, TextBlock.ForegroundProperty, "pf.Doux");
             statutMessage = Themes.Lier(new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0), TextTrimming = TextTrimming.CharacterEllipsis }, TextBlock.ForegroundProperty, "pf.Doux");

@@ -352,7 +352,7 @@ public sealed partial class FenetrePrincipale : Window
         };
         Douce(boutonFormes);
         ToolTip.SetTip(boutonFormes, L.T("bulle.formes"));
-        var fly = new MenuFlyout();
+        var listeFormes = new MenuFlyout();
         (Outil, string, string)[] choix =
         [
             (Outil.Rectangle, "M4,6 H20 V18 H4 Z", "outil.rectangle"),
@@ -364,14 +364,14 @@ public sealed partial class FenetrePrincipale : Window
         {
             MenuItem f = new() { Header = L.T(cle), Icon = Icone(icone, contour: true, taille: 16) };
             f.Click += (_, _) => ChoisirOutil(o);
-            fly.Items.Add(f);
+            listeFormes.Items.Add(f);
         }
         // Clicking toggles the button, so its checked state is immediately reset to whether the
         // current tool is one of the shapes before the list opens.
         boutonFormes.Click += (_, _) =>
         {
             boutonFormes.IsChecked = EstForme(Outil);
-            fly.ShowAt(boutonFormes);
+            listeFormes.ShowAt(boutonFormes);
         };
         barre.Children.Add(boutonFormes);
         barre.Children.Add(BoutonOutil(Outil.Blanc,

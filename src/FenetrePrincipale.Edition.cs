@@ -314,10 +314,10 @@ public sealed partial class FenetrePrincipale : Window
     {
         // The panel is rebuilt when the selection really changes, or when the caller asks for it
         // even on the same object.
-        var changa = !ReferenceEquals(o, Selection);
+        var change = !ReferenceEquals(o, Selection);
         Selection = o;
         SelectionPage = o == null ? -1 : page;
-        if (changa || panneauAussi) ConstruirePanneau();
+        if (change || panneauAussi) ConstruirePanneau();
         foreach (var v in vues) v.InvalidateVisual();
     }
 

@@ -443,7 +443,7 @@ public sealed partial class FenetrePrincipale : Window
         // Before layout the scroller may not exist or have a size, so 900×600 is assumed; 70 px
         // horizontal and 44 px vertical are left for margins, and at least 200 px is kept either
         // way.
-        double dispo = Math.Max(200, (defile?.Bounds.Width ?? 900) - 70);
+        double disponibleL = Math.Max(200, (defile?.Bounds.Width ?? 900) - 70);
         double disponibleH = Math.Max(200, (defile?.Bounds.Height ?? 600) - 44);
         int p = Math.Clamp(pageActive, 0, Doc.Pages - 1);
         // Width fit uses the widest of the first 50 pages only, which bounds the cost on long
@@ -454,8 +454,8 @@ public sealed partial class FenetrePrincipale : Window
         // the 96/72 factor. A 612-point wide page is 816 units, so 746 units available gives a
         // zoom near 0.91.
         double z = modeZoom == "page"
-            ? Math.Min(dispo / (w * 96 / 72), disponibleH / (h * 96 / 72))
-            : dispo / (maxW * 96 / 72);
+            ? Math.Min(disponibleL / (w * 96 / 72), disponibleH / (h * 96 / 72))
+            : disponibleL / (maxW * 96 / 72);
         // Width fit is capped at 2 so narrow pages in a wide window are not blown up; every mode
         // is then kept within 0.1 to 6.
         if (modeZoom == "largeur") z = Math.Min(z, 2);

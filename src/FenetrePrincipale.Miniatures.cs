@@ -356,7 +356,7 @@ public sealed partial class FenetrePrincipale : Window
         Regler("texte", o => { if (o is ObjTexte t) texte(t); }, outil);
 
     /// <summary>Vrai quand mettre le fond blanc change ce texte (il ne l'a pas encore) ; rien n'est touché.</summary>
-    private static bool MarquerFondBlanc(ObjTexte t) => !t.FondBlanc;
+    private static bool SansFondBlanc(ObjTexte t) => !t.FondBlanc;
 
     private Control Palette(string[] couleurs, Color actuelle, Action<Color> choisir)
     {

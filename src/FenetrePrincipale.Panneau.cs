@@ -76,9 +76,9 @@ public sealed partial class FenetrePrincipale : Window
                 fond.IsCheckedChanged += (_, _) =>
                 {
                     // When the white background is switched on for an existing text, Generation
-                    // only moves if MarquerFondBlanc reports a change, so the views redraw what is
+                    // only moves if the text had no white background yet, so the views redraw what is
                     // now hidden.
-                    if (t != null && fond.IsChecked == true && MarquerFondBlanc(t)) Generation++;
+                    if (t != null && fond.IsChecked == true && SansFondBlanc(t)) Generation++;
                     RegleTexte(o => o.FondBlanc = fond.IsChecked == true,
                         () => FondBlancOutil = fond.IsChecked == true);
                 };
@@ -328,7 +328,7 @@ public sealed partial class FenetrePrincipale : Window
     // ------------------------------------------------------------------
 
     /// <summary>Les occurrences trouvées, page par page, avec celle qui est courante.</summary>
-    public IEnumerable<(int page, List<Rect> quads, bool actuelle)> Trouves() =>
+    public IEnumerable<(int page, List<Rect> zones, bool actuelle)> Trouves() =>
         trouves.Select((t, i) => (t.Page, t.Zones, i == trouveActuel));
 
     /// <summary>Le texte sans accents et en minuscules, caractère pour caractère (même longueur).</summary>

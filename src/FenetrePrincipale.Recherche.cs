@@ -123,19 +123,19 @@ public sealed partial class FenetrePrincipale : Window
     //  Outils auxiliaires
     // -------------------------------------------------------------
     /// <summary>Le compte rendu d'un contrôle : le rapport, ses fautes, le dossier des photos.</summary>
-    private struct BilanControle { public System.Text.StringBuilder r; public int fautes; public string dossier; }
-    private void Verifier(bool vrai, string quoi, ref FenetrePrincipale.BilanControle a)
+    private struct BilanControle { public System.Text.StringBuilder rapport; public int fautes; public string dossier; }
+    private void Verifier(bool vrai, string quoi, ref BilanControle bilan)
     {
         // Each check adds one line to the report, and the fault count only goes up.
-        a.r.AppendLine((vrai ? "OK    " : "FAUTE ") + quoi);
-        if (!vrai) a.fautes++;
+        bilan.rapport.AppendLine((vrai ? "OK    " : "FAUTE ") + quoi);
+        if (!vrai) bilan.fautes++;
     }
     /// <summary>
     /// The delay gives time to work, and the empty Background-priority call then waits until
     /// higher-priority UI work queued before it has run.
     /// </summary>
     internal static async Task Patienter(int ms = 600) { await Task.Delay(ms); await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background); }
-    private void Photographier(string nom, ref FenetrePrincipale.BilanControle a) { Program.Photo(this, Path.Combine(a.dossier, nom + ".png")); }
+    private void Photographier(string nom, ref BilanControle bilan) { Program.Photo(this, Path.Combine(bilan.dossier, nom + ".png")); }
     private async void FichiersDeposes(object? a, DragEventArgs e)
     {
         // Dropped items with no local path are skipped, so only real files on disk reach the
@@ -161,5 +161,5 @@ public sealed partial class FenetrePrincipale : Window
         b.Click += async (_, _) => await action();
         return b;
     }
-    private double LargeurPage(int i) { return Doc!.Taille(i).Item1; }
+    private double LargeurPage(int i) { return Doc!.Taille(i).Largeur; }
 }

@@ -250,14 +250,14 @@ public static class Fenetres
             Spacing = 4,
             Children =
             {
-                adu(L.T("nouveau.format")),
+                Libelle(L.T("nouveau.format")),
                 format,
                 new StackPanel
                 {
                     Orientation = Orientation.Horizontal, Spacing = 18, Margin = new(0, 6, 0, 0),
                     Children = { portrait, paysage }
                 },
-                adu(L.T("nouveau.nombre")),
+                Libelle(L.T("nouveau.nombre")),
                 nombre,
                 new StackPanel
                 {
@@ -379,7 +379,7 @@ public static class Fenetres
 
     public static Task APropos(Window parent) => Dialogue.Info(parent, L.F("aide.apropos", Program.Version));
 
-    internal static TextBlock adu(string t) => Themes.Lier(new TextBlock
+    internal static TextBlock Libelle(string t) => Themes.Lier(new TextBlock
     {
         Text = t, Margin = new(0, 6, 0, 2)
     }, TextBlock.ForegroundProperty, "pf.Doux");

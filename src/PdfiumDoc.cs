@@ -218,7 +218,7 @@ public sealed class PdfiumDoc : IDisposable
         var s = new StringBuilder(lettres.Count);
         // A zero character is replaced so positions in the string stay aligned one-to-one with the
         // letter list.
-        foreach (var L in lettres) s.Append(L.C == '\0' ? ' ' : L.C);
+        foreach (var lettre in lettres) s.Append(lettre.C == '\0' ? ' ' : lettre.C);
         return s.ToString();
     }
 

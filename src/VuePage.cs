@@ -75,14 +75,14 @@ public sealed class VuePage : Canvas
         enCours = true;
         var doc = Doc;
         int gen = f.Generation, index = Index;
-        var (prevue, prevuh) = doc.Taille(index);
-        int w = Math.Max(1, (int)Math.Round(prevue * voulu));
-        int hh = Math.Max(1, (int)Math.Round(prevuh * voulu));
+        var (largeur, hauteur) = doc.Taille(index);
+        int w = Math.Max(1, (int)Math.Round(largeur * voulu));
+        int h = Math.Max(1, (int)Math.Round(hauteur * voulu));
         // plafond de pixels : évite le crash quand un PDF déclare une taille folle
-        double borne = Math.Min(1.0, Math.Sqrt(40_000_000.0 / ((long)w * hh)));
+        double borne = Math.Min(1.0, Math.Sqrt(40_000_000.0 / ((long)w * h)));
         w = Math.Max(1, (int)(w * borne));
-        hh = Math.Max(1, (int)(hh * borne));
-        // Only values copied into locals (doc, gen, index, w, hh) are used by the worker, so a
+        h = Math.Max(1, (int)(h * borne));
+        // Only values copied into locals (doc, gen, index, w, h) are used by the worker, so a
         // later zoom, reload or reassigned Index cannot change the size or page being drawn
         // mid-render.
         Task.Run(() =>
@@ -91,7 +91,7 @@ public sealed class VuePage : Canvas
             // The generation is checked again before the costly render so a request made stale
             // while queued is dropped; any exception leaves px null, which the UI callback treats
             // as "no image".
-            try { if (gen == f.Generation && index < doc.Pages) px = doc.Rendu.Dessiner(index, w, hh); } catch { }
+            try { if (gen == f.Generation && index < doc.Pages) px = doc.Rendu.Dessiner(index, w, h); } catch { }
             Dispatcher.UIThread.Post(() =>
             {
                 enCours = false;
@@ -99,9 +99,9 @@ public sealed class VuePage : Canvas
                 // request is queued at once because enCours was blocking new ones until now. A
                 // changed Index alone does not re-request.
                 if (px == null || gen != f.Generation || index != Index) { if (gen != f.Generation) Demander(); return; }
-                var bmp = new WriteableBitmap(new PixelSize(w, hh), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
+                var bmp = new WriteableBitmap(new PixelSize(w, h), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
                 using (var lk = bmp.Lock())
-                    System.Runtime.InteropServices.Marshal.Copy(px, 0, lk.Address, Math.Min(px.Length, lk.RowBytes * hh));
+                    System.Runtime.InteropServices.Marshal.Copy(px, 0, lk.Address, Math.Min(px.Length, lk.RowBytes * h));
                 // The old bitmap is disposed only after the new one is ready, so the page never
                 // draws an empty frame between the two.
                 image?.Dispose();
@@ -360,10 +360,10 @@ public sealed class VuePage : Canvas
                 zoneSurligneur = z == null ? new Rect(depart, p).Normalize() : null;
                 break;
             case Geste.Dessin:
-                var cour = ((ObjTrait)apercu!).Traits[0];
+                var trait = ((ObjTrait)apercu!).Traits[0];
                 // Points closer than 1.5 screen pixels to the last one are dropped to keep the
                 // stroke light.
-                if (Distance(p, cour[^1]) * E >= 1.5) cour.Add(p);
+                if (Distance(p, trait[^1]) * E >= 1.5) trait.Add(p);
                 break;
             case Geste.Forme:
                 var fo = (ObjForme)apercu!;
@@ -372,8 +372,8 @@ public sealed class VuePage : Canvas
                 {
                     // contrainte : angles droits pour les lignes, carré/cercle
                     var v = p - depart;
-                    bool ligneLike = fo.Sorte == Forme.Ligne || fo.Sorte == Forme.Fleche;
-                    if (ligneLike)
+                    bool estLigne = fo.Sorte == Forme.Ligne || fo.Sorte == Forme.Fleche;
+                    if (estLigne)
                     {
                         // Snaps the angle to the nearest multiple of 45° while keeping the dragged
                         // length.
@@ -408,14 +408,14 @@ public sealed class VuePage : Canvas
         switch (g)
         {
             case Geste.Surligner:
-                var sgn = (ObjSurligneur)apercu!;
-                if (sgn.Zones.Count == 0)
+                var surligneur = (ObjSurligneur)apercu!;
+                if (surligneur.Zones.Count == 0)
                 {
                     var r = new Rect(depart, p).Normalize();
                     // A free highlight over no text is kept only if it exceeds 4×4 screen pixels.
-                    if (r.Width * E > 4 && r.Height * E > 4) sgn.Zones = new() { r };
+                    if (r.Width * E > 4 && r.Height * E > 4) surligneur.Zones = new() { r };
                 }
-                if (sgn.Zones.Count > 0) Ajouter(sgn);
+                if (surligneur.Zones.Count > 0) Ajouter(surligneur);
                 break;
             case Geste.Dessin:
                 Ajouter(apercu!);
@@ -426,10 +426,10 @@ public sealed class VuePage : Canvas
                 var v = fo.B - fo.A;
                 if (Math.Abs(v.X) * E > 3 || Math.Abs(v.Y) * E > 3)
                 {
-                    bool ligneLike = fo.Sorte == Forme.Ligne || fo.Sorte == Forme.Fleche;
+                    bool estLigne = fo.Sorte == Forme.Ligne || fo.Sorte == Forme.Fleche;
                     // Lines and arrows need movement on only one axis, but other shapes need at
                     // least 3 screen pixels on both so they never end up flat.
-                    if (ligneLike || (Math.Abs(v.X) * E >= 3 && Math.Abs(v.Y) * E >= 3))
+                    if (estLigne || (Math.Abs(v.X) * E >= 3 && Math.Abs(v.Y) * E >= 3))
                         Ajouter(fo);
                 }
                 break;
