@@ -146,9 +146,8 @@ namespace PdfFacile
                 }
             }
 
-            var logoSrc = Logo();
             var accueilContenu = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Spacing = 6, Margin = new Thickness(20) };
-            accueilContenu.Children.Add(new Image { Source = logoSrc, Width = 72, Height = 72, HorizontalAlignment = HorizontalAlignment.Center });
+            accueilContenu.Children.Add(new Image { Source = Logo(), Width = 72, Height = 72, HorizontalAlignment = HorizontalAlignment.Center });
             accueilContenu.Children.Add(Themes.Lier(new TextBlock { Text = "PDF Facile", FontSize = 30, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center }, TextBlock.ForegroundProperty, "pf.Encre"));
             accueilContenu.Children.Add(Themes.Lier(new TextBlock { Text = L.T("accueil.sous"), FontSize = 15,
                 HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 16) }, TextBlock.ForegroundProperty, "pf.Doux"));

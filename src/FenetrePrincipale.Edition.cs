@@ -401,10 +401,9 @@ public sealed partial class FenetrePrincipale : Window
     {
         messageTemporaire = texte;
         statutMessage.Text = texte;
-        var garde = texte;
         // The timer clears only the message it was started for; if a newer message replaced it
         // meanwhile, that one stays until its own timer runs.
-        DispatcherTimer.RunOnce(() => { if (messageTemporaire == garde) { messageTemporaire = null; MettreAJourEtat(); } },
+        DispatcherTimer.RunOnce(() => { if (messageTemporaire == texte) { messageTemporaire = null; MettreAJourEtat(); } },
             TimeSpan.FromSeconds(secondes));
     }
 

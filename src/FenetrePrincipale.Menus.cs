@@ -117,12 +117,11 @@ public sealed partial class FenetrePrincipale : Window
             };
             t.Click += (_, _) =>
             {
-                var r = R;
-                r.Theme = code;
+                R.Theme = code;
                 // The theme is applied before saving, so the choice takes effect even if saving
                 // the settings fails.
                 Themes.Appliquer(code);
-                r.Enregistrer();
+                R.Enregistrer();
             };
             t.Tag = code;
             themes.Items.Add(t);
@@ -139,12 +138,11 @@ public sealed partial class FenetrePrincipale : Window
             };
             item.Click += (_, _) =>
             {
-                var r = R;
-                r.Langue = code;
+                R.Langue = code;
                 L.Choisir(code);
                 Construire();
                 ChoisirOutil(Outil);
-                r.Enregistrer();
+                R.Enregistrer();
             };
             langue.Items.Add(item);
         }

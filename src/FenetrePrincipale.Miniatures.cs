@@ -328,8 +328,7 @@ public sealed partial class FenetrePrincipale : Window
     /// <summary>Applique un réglage à l'élément sélectionné (ou à l'outil s'il n'y en a pas).</summary>
     private void Regler(string groupe, Action<Objet> objet, Action outil)
     {
-        bool actifOk = Selection != null && Doc != null;
-        if (actifOk)
+        if (Selection != null && Doc != null)
         {
             // The group key includes the selected object's hash, so repeated changes to the same
             // object merge while another object starts a new group.

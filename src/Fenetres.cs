@@ -220,10 +220,9 @@ public static class Fenetres
 
         var portrait = new RadioButton { Content = L.T("nouveau.portrait"), IsChecked = true, GroupName = "o" };
         var paysage = new RadioButton { Content = L.T("nouveau.paysage"), GroupName = "o" };
-        const int NOMBRE = 1;
         var nombre = new NumericUpDown
         {
-            Minimum = 1, Maximum = 500, Value = NOMBRE, Increment = 1, FormatString = "0",
+            Minimum = 1, Maximum = 500, Value = 1, Increment = 1, FormatString = "0",
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
         var creer = Dialogue.Bouton(L.T("bouton.creer"), true);

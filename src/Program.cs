@@ -296,7 +296,7 @@ public static class Program
         var ar = new PdfSharp.Pdf.PdfDictionary(doc); ar.Elements["/Helv"] = police; dr.Elements["/Font"] = ar;
         acF.Elements["/DR"] = dr;
         doc.Internals.AddObject(acF);
-        ((PdfSharp.Pdf.PdfDictionary)doc.Internals.Catalog).Elements["/AcroForm"] = acF.Reference;
+        doc.Internals.Catalog.Elements["/AcroForm"] = acF.Reference;
 
         PdfSharp.Pdf.PdfDictionary Champ(string type, string nom, double x1, double y1, double x2, double y2)
         {
