@@ -477,9 +477,9 @@ public sealed partial class FenetrePrincipale : Window
         var traits = R.Signature!;
         const double Largeur = 160;
         // Signature points are stored normalised to 0..1 and scaled into a 160 × 61.5 box (160 ×
-        // 9.5 / 24.7) centred on the click. For example point (0, 0) lands at (p.X − 80, p.Y −
+        // RatioSignature) centred on the click. For example point (0, 0) lands at (p.X − 80, p.Y −
         // 30.8), point (1, 1) at (p.X + 80, p.Y + 30.8).
-        var hauteur = Largeur * 9.5 / 24.7;
+        var hauteur = Largeur * Fenetres.RatioSignature;
         var o = new ObjTrait
         {
             Couleur = Color.Parse(R.CouleurSignature),

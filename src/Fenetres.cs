@@ -19,7 +19,7 @@ namespace PdfFacile;
 public static class Fenetres
 {
     /// <summary>Ratio hauteur : largeur des traces.</summary>
-    public const double RatioSignature = 0.38461538461538464;
+    public const double RatioSignature = HauteurPad / LargeurPad;
     const double LargeurPad = 520, HauteurPad = 200;
 
     public static async Task<(List<List<double[]>> Traits, string Couleur)?>
