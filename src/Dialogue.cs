@@ -10,7 +10,7 @@ namespace PdfFacile;
 public static class Dialogue
 {
     /// <summary>
-    /// Si &lt;&gt; null, appelé avec chaque dialogue à son ouverture.
+    /// Si non null, appelé avec chaque dialogue à son ouverture.
     /// Sert à l'essai en un clic, qui veut enregistrer les captures des dialogues, sans
     /// que l'utilisateur ait à les refermer un par un.
     /// </summary>

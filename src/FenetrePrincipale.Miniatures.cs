@@ -20,10 +20,10 @@ using Avalonia.Threading;
 
 namespace PdfFacile;
 
-/// <summary>Fenêtre principale : menus, onglets de pédagogie, miniatures, zone de page.</summary>
+/// <summary>Fenêtre principale : miniatures et réglages du panneau d'outil.</summary>
 public sealed partial class FenetrePrincipale : Window
 {
-    // ============================== pages réelles seulement ==============================
+    // ============================== miniatures ==============================
 
     private void MinisVisibles()
     {

@@ -200,8 +200,7 @@ public sealed partial class FenetrePrincipale : Window
                 {
                     // The translation (e, f) is removed first, then the 2×2 inverse is applied.
                     // Example: with a scale of 2 and no offset, m = [2 0 0 2 0 0], det = 4, and
-                    // the PDF point (10, 20) maps to (20/4·... ) = (5, 10)... that is, each
-                    // coordinate is halved.
+                    // the PDF point (10, 20) maps to (5, 10): each coordinate is halved.
                     x -= m[4]; y -= m[5];
                     return new Point((m[3] * x - m[2] * y) / det, (-m[1] * x + m[0] * y) / det);
                 }

@@ -11,7 +11,7 @@ using Avalonia.Threading;
 
 namespace PdfFacile;
 
-/// <summary>Fenêtre principale de l'éditeur (onglets, page, panneau d'outils).</summary>
+/// <summary>Fenêtre principale de l'éditeur (miniatures, pages, panneau d'outils).</summary>
 public sealed partial class FenetrePrincipale : Window
 {
     // ------------------------------------------------------------- ouverture
