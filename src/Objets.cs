@@ -59,7 +59,7 @@ public abstract class Objet
     protected static XColor X(Color c) => XColor.FromArgb(c.A, c.R, c.G, c.B);
 
     /// <summary>Ramène une position donnée par rapport à un cadre sur le nouveau
-    /// cadre (les angles de la nacelle, quand on l'étire à la souris).</summary>
+    /// cadre (les coins du cadre, quand on l'étire à la souris).</summary>
     protected static Point Ramener(Point p, Rect ancien, Rect nouveau)
     {
         // A frame thinner than 0.01 keeps a factor of 1 instead of dividing by almost zero, so a
