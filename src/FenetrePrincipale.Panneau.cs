@@ -76,8 +76,8 @@ public sealed partial class FenetrePrincipale : Window
                 fond.IsCheckedChanged += (_, _) =>
                 {
                     // When the white background is switched on for an existing text, Generation
-                    // only moves if the text had no white background yet, so the views redraw what is
-                    // now hidden.
+                    // only moves if the text had no white background yet, so the views redraw what
+                    // is now hidden.
                     if (t != null && fond.IsChecked == true && SansFondBlanc(t)) Generation++;
                     RegleTexte(o => o.FondBlanc = fond.IsChecked == true,
                         () => FondBlancOutil = fond.IsChecked == true);
